@@ -1,0 +1,46 @@
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace ContactInvitation
+{
+    /// <summary>
+    /// Registers the service as "ContactInvitation" under LocalSystem. That name must match the one
+    /// the service runs under.
+    /// </summary>
+    [RunInstaller(true)]
+    public class ProjectInstaller : Installer
+    {
+        private ServiceProcessInstaller serviceProcessInstaller1;
+        private ServiceInstaller serviceInstaller1;
+        private IContainer components = null;
+
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.serviceProcessInstaller1 = new ServiceProcessInstaller();
+            this.serviceInstaller1 = new ServiceInstaller();
+            this.serviceProcessInstaller1.Account = ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller1.Installers.AddRange(new Installer[] {
+            this.serviceInstaller1});
+            this.serviceProcessInstaller1.Password = null;
+            this.serviceProcessInstaller1.Username = null;
+            this.serviceInstaller1.ServiceName = "ContactInvitation";
+            this.Installers.AddRange(new Installer[] {
+            this.serviceProcessInstaller1});
+        }
+    }
+}
