@@ -40,6 +40,7 @@ namespace ContactInvitation
 
         public ContactInvitation()
         {
+            InitializeComponent();
             try
             {
                 DataContext entity = new DataContext();

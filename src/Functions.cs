@@ -310,7 +310,7 @@ namespace ContactInvitation
                 }
                 if (SendSMS)
                 {
-                    ContactInvitation.ValsanoService.ValsanoService objSMS = new ContactInvitation.ValsanoService.ValsanoService();
+                    ValsanoService.ValsanoService objSMS = new ValsanoService.ValsanoService();
 
                     objSMS.Url = Config.SMSSender;
                     if (objSMS.Url.ToUpper().Contains("HTTPS"))
@@ -318,13 +318,13 @@ namespace ContactInvitation
                         ServicePointManager.ServerCertificateValidationCallback = (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                     }
 
-                    ContactInvitation.ValsanoService.AuthHeader Sendauthentication = new ContactInvitation.ValsanoService.AuthHeader();
+                    ValsanoService.AuthHeader Sendauthentication = new ValsanoService.AuthHeader();
 
                     Sendauthentication.username = Config.SMSUsername;
                     Sendauthentication.password = objCryp.AesDecryptString(Config.SMSPassword, "<SMS_PWD_AESKEY>");
                     objSMS.AuthHeaderValue = Sendauthentication;
                     string[] strsplit = new string[] { "#!#" };
-                    ContactInvitation.ValsanoService.Sms objSmsModel = new ContactInvitation.ValsanoService.Sms();
+                    ValsanoService.Sms objSmsModel = new ValsanoService.Sms();
                     if (Message.Length <= 160)
                     {
                         objSmsModel.sms_type_id = "1";
