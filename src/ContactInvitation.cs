@@ -205,7 +205,7 @@ namespace ContactInvitation
                                     // Matching against MobileNo and against earlier invitations
                                     // relies on the same number always encrypting to the same
                                     // string.
-                                    string Encryptednumber = EncDec.AesEncryptString(Country, "YOUR_16_CHAR_KEY");
+                                    string Encryptednumber = EncDec.AesEncryptString(Country, "<MOBILE_AES_KEY>");
                                         // Numbers failing the whitelist are INVALID, even for
                                         // members.
                                         if (function.CheckWhiteList(Encryptednumber))
@@ -271,7 +271,7 @@ namespace ContactInvitation
                                     }
                                  else
                                  {
-                                    contacts.number = EncDec.AesEncryptString(contact.number.Replace(" ", ""), "YOUR_16_CHAR_KEY");
+                                    contacts.number = EncDec.AesEncryptString(contact.number.Replace(" ", ""), "<MOBILE_AES_KEY>");
                                     contacts.name = contact.name;
                                     contacts.Status = "INVALID";
                                     var DuplicateContact = withstatus.Where(o => o.number == contacts.number && o.UserID == contacts.UserID).FirstOrDefault();

@@ -191,7 +191,7 @@ namespace ContactInvitation
                     listMobile = objCryp.AesEncryptString(listMobile, "<MOBILE_AES_KEY>");
 
                     listText = listText.Remove(listText.Length - 3);
-                    listtxt = listtxt.Remove(listtxt.Length - 1);
+                    listtxt = listtxt.Remove(listtxt.Length - 3);
                     listtxttypeid = listtxttypeid.Remove(listtxttypeid.Length - 3);
                     listNotify = listNotify.Remove(listNotify.Length - 3);
                     listPrioty = listPrioty.Remove(listPrioty.Length - 3);
@@ -301,7 +301,7 @@ namespace ContactInvitation
         {
             Functions objFunc = new Functions();
             clsEncryption objCryp = new clsEncryption();
-            string mob = objCryp.AesDecryptString(strMobile, "");
+            string mob = objCryp.AesDecryptString(strMobile, "<MOBILE_AES_KEY>");
             try
             {
                 if (LogTrace.ToUpper() == "TRUE")
@@ -463,7 +463,7 @@ namespace ContactInvitation
                     {
                         pos = strMessage.Length;
                     }
-                    for (i = 307; i <= strMessage.Length; i += 1)
+                    for (i = 307; i <= pos; i += 1)
                     {
                         strTemp = strMessage.Substring(i - 1, 1);
                         mChar = Strings.Asc(strTemp);
@@ -491,7 +491,7 @@ namespace ContactInvitation
                     {
                         pos = strMessage.Length;
                     }
-                    for (i = 460; i <= strMessage.Length; i += 1)
+                    for (i = 460; i <= pos; i += 1)
                     {
                         strTemp = strMessage.Substring(i - 1, 1);
                         mChar = Strings.Asc(strTemp);
@@ -522,7 +522,7 @@ namespace ContactInvitation
                     {
                         pos = strMessage.Length;
                     }
-                    for (i = 613; i <= strMessage.Length; i += 1)
+                    for (i = 613; i <= pos; i += 1)
                     {
                         strTemp = strMessage.Substring(i - 1, 1);
                         mChar = Strings.Asc(strTemp);

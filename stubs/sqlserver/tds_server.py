@@ -30,10 +30,13 @@ DONE_MORE, DONE_ERROR, DONE_COUNT, DONE_ATTN = 0x01, 0x02, 0x10, 0x20
 # with 1 and 0.
 PG_SETUP = """
 do $$ begin
-    create function int_eq_bool(int, boolean) returns boolean language sql immutable as 'select ($1 <> 0) = $2';
-    create operator = (leftarg = int, rightarg = boolean, function = int_eq_bool);
-exception when duplicate_function or unique_violation then null;
-end $$
+    create schema tds_stub;
+    create function tds_stub.int_eq_bool(int, boolean) returns boolean language sql immutable
+        as 'select ($1 <> 0) = $2';
+    create operator tds_stub.= (leftarg = int, rightarg = boolean, function = tds_stub.int_eq_bool);
+exception when duplicate_schema or unique_violation then null;
+end $$;
+set search_path = "$user", public, tds_stub
 """
 
 
@@ -55,8 +58,8 @@ def top_to_limit(sql):
 
 
 def outside_strings(sql, func):
-    """Applies func to the parts of sql that are not string literals."""
-    parts = re.split(r"('(?:[^']|'')*')", sql)
+    """Applies func to the parts of sql that are not string literals or comments."""
+    parts = re.split(r"('(?:[^']|'')*'|--[^\n]*)", sql)
     return "".join(p if i % 2 else func(p) for i, p in enumerate(parts))
 
 
@@ -78,12 +81,14 @@ def rewrite(sql, has_params):
         part = re.sub(r"\[(\w+)\]", lambda m: '"' + m.group(1).lower() + '"', part)
         part = re.sub(r"(?<!\w)N$", "", part)  # N'...' literals
         if has_params:
-            part = part.replace("%", "%%")
             part = re.sub(r"@(\w+)", r"%(\1)s", part)
-        return part
+        # statements end at ";" or where a line starts another one
+        return re.sub(r";|\n\s*(?=(?:update|insert|delete)\b)", "\0", part, flags=re.I)
 
+    if has_params:
+        sql = sql.replace("%", "%%")
     sql = outside_strings(top_to_limit(sql), code)
-    return [s for s in re.split(r";|\n\s*(?=(?:update|insert|delete)\b)", sql, flags=re.I) if s.strip()]
+    return [s for s in sql.split("\0") if s.strip()]
 
 
 # ---- reading requests ----
