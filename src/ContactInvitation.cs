@@ -98,7 +98,7 @@ namespace ContactInvitation
                 function.InsertLogs("PROCESS", "IN CURRENT TICK = " + timerTick);
                 isProcessON = function.checkSrvMaintenanceAndProcess();
 
-                var Invitation = entity.MInvitation_Config.First();
+                var Invitation = entity.MInvitation_Config.FirstOrDefault();
                 // A zero srv_MsTimeDelay counts as missing configuration, and no generation runs
                 // this tick.
                 if (Invitation == null || Invitation.srv_MsTimeDelay == 0)

@@ -88,7 +88,7 @@ def rewrite(sql, has_params):
     if has_params:
         sql = sql.replace("%", "%%")
     sql = outside_strings(top_to_limit(sql), code)
-    return [s for s in sql.split("\0") if s.strip()]
+    return [s for s in sql.split("\0") if re.sub(r"--[^\n]*", "", s).strip()]
 
 
 # ---- reading requests ----
