@@ -34,6 +34,9 @@ do $$ begin
     create function tds_stub.int_eq_bool(int, boolean) returns boolean language sql immutable
         as 'select ($1 <> 0) = $2';
     create operator tds_stub.= (leftarg = int, rightarg = boolean, function = tds_stub.int_eq_bool);
+    create function tds_stub.bool_eq_int(boolean, int) returns boolean language sql immutable
+        as 'select $1 = ($2 <> 0)';
+    create operator tds_stub.= (leftarg = boolean, rightarg = int, function = tds_stub.bool_eq_int);
 exception when duplicate_schema or unique_violation then null;
 end $$;
 set search_path = "$user", public, tds_stub
