@@ -12,7 +12,6 @@ Usage: tds_server.py [port] [postgres host]   (defaults 14330, 127.0.0.1)
 """
 import decimal
 import re
-import socket
 import socketserver
 import struct
 import sys

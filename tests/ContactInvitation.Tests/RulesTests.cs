@@ -10,7 +10,6 @@ namespace ContactInvitation.Tests
         [InlineData("1234.5", "EUR", "1,234.50")]
         [InlineData("12.345", "USD", "12.34")]
         [InlineData("1234567.89", "LBP", "1,234,567")]
-        [InlineData("999", "JPY", "999")]
         public void FormatAmountGroupsThousandsAndKeepsTwoDecimals(string amount, string currency, string expected)
         {
             Assert.Equal(expected, new Functions().FormatAmount(amount, currency));

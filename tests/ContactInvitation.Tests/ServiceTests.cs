@@ -12,8 +12,8 @@ namespace ContactInvitation.Tests
     {
         class Service : ContactInvitation
         {
-            public void Start() { OnStart(null); }
-            public void Stop() { OnStop(); }
+            public void RunOnStart() { OnStart(null); }
+            public void RunOnStop() { OnStop(); }
             public Timer Timer { get { return (Timer)typeof(ContactInvitation).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this); } }
         }
 
@@ -26,9 +26,9 @@ namespace ContactInvitation.Tests
         public void StartAndStopSwitchTheTimerAndLog()
         {
             var service = new Service();
-            service.Start();
+            service.RunOnStart();
             Assert.True(service.Timer.Enabled);
-            service.Stop();
+            service.RunOnStop();
             Assert.False(service.Timer.Enabled);
             Assert.Equal(new[] { "ContactInvitation Service Started", "ContactInvitation Service Stoped" }, Db.Logs());
         }
