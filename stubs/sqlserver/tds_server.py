@@ -96,8 +96,8 @@ def rewrite(sql, has_params):
 # ---- reading requests ----
 
 class Reader:
-    def __init__(self, data, pos=0):
-        self.data, self.pos = data, pos
+    def __init__(self, data):
+        self.data, self.pos = data, 0
 
     def take(self, n):
         self.pos += n
@@ -280,12 +280,12 @@ class Session(socketserver.BaseRequestHandler):
             out += chunk
         return out
 
-    def send(self, payload, kind=0x04):
+    def send(self, payload):
         size = self.packet_size - 8
         chunks = [payload[i:i + size] for i in range(0, len(payload), size)] or [b""]
         for n, chunk in enumerate(chunks):
             last = n == len(chunks) - 1
-            self.request.sendall(struct.pack(">BBHHBB", kind, 1 if last else 0, len(chunk) + 8, 0, (n + 1) % 256, 0)
+            self.request.sendall(struct.pack(">BBHHBB", 0x04, 1 if last else 0, len(chunk) + 8, 0, (n + 1) % 256, 0)
                                  + chunk)
 
     def prelogin(self):
