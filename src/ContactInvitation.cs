@@ -130,7 +130,8 @@ namespace ContactInvitation
             }
             catch (Exception ex)
             {
-                function.InsertErrorLogs("Error Log ContactInvitation Process", ex.InnerException);
+                function.InsertErrorLogs("Error Log ContactInvitation Process", ex);
+                timer.Enabled = true;
             }
         }
         
@@ -157,12 +158,12 @@ namespace ContactInvitation
 
                 var Users_Contacts = entity.MUsers_Contacts.ToList();
                 // EF cannot translate ParseExact to SQL, so the table is filtered in memory. A
-                // DateAdded not in yyMMddHHmmss form throws and ends the run.
-                var DateUsers = Users_Contacts.Where(o => DateTime.ParseExact(o.DateAdded, "yyMMddHHmmss", CultureInfo.InvariantCulture) > DateTime.Now.AddDays(-LastNdays) && o.Id > Config.LastIDRead).ToList();
+                // DateAdded not in yyMMddHHmmss form leaves its list out.
+                var DateUsers = Users_Contacts.Where(o => DateTime.TryParseExact(o.DateAdded, "yyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime added) && added > DateTime.Now.AddDays(-LastNdays) && o.Id > Config.LastIDRead).ToList();
 
                 List<DBModel.Users_Contacts_Deserialize> Users_Contacts_Deserialize = new List<DBModel.Users_Contacts_Deserialize>();
 
-                // A failure before any entry is handled writes back the stored value unchanged.
+                // A failure before any list is handled writes back the stored value unchanged.
                 CurrentContactJsonID = Config.LastIDRead;
                 if (DateUsers.Count> 0)
                 {
@@ -178,6 +179,7 @@ namespace ContactInvitation
                         int Duplicate = 0;
                         int AlreadyEnrolled = 0;
                         decimal UserID = 0;
+                        CurrentContactJsonID = user.Id;
 
                         //Check if Reminders Already Sent Update it to false again
                         var Reminders = entity.MInvitation_Reminder.Where(o => o.UserID == user.UserID).FirstOrDefault();
@@ -455,7 +457,7 @@ namespace ContactInvitation
                             string message = Text.CurrentText;
                             // The label "Sent" shows the pending count and "Pending" shows the
                             // Duplicate count.
-                            function.InsertLogs("ContactInvitation", "Generating Invitations For JsonID"+ user.ContactJson+",Sent " + pending +",Pending "+Duplicate+",Invalid "+invalid +",Enrolled "+AlreadyEnrolled+".");
+                            function.InsertLogs("ContactInvitation", "Generating Invitations For JsonID"+ user.Id+",Sent " + pending +",Pending "+Duplicate+",Invalid "+invalid +",Enrolled "+AlreadyEnrolled+".");
                             // Each removal string must match the template text exactly, leading
                             // space and punctuation included, or the raw placeholder stays in the
                             // message.

@@ -58,7 +58,7 @@ namespace ContactInvitation
                 {
                     string strMthodName = null;
                     var errmthod = exception.TargetSite;
-                    string Classname = errmthod.ReflectedType.Name;
+                    string Classname = errmthod?.ReflectedType.Name;
                     if (errmthod != null)
                     {
                         strMthodName = errmthod.Name;
@@ -180,12 +180,11 @@ namespace ContactInvitation
                                 listdesport = listdesport + "-1!#!";
                                 listvbIdTime = listvbIdTime + DateTime.Now.ToString("yyMMddHHmmssfff") + "!#!";
                             }
-                            dc.SaveChanges();
                             break;
                         }
                     }
                 }
-                if (lstTotalInvitations.Count > 0)
+                if (listMobile != "")
                 {
                     listMobile = listMobile.Remove(listMobile.Length - 3);
                     listMobile = objCryp.AesEncryptString(listMobile, "<MOBILE_AES_KEY>");
@@ -203,6 +202,7 @@ namespace ContactInvitation
                     
                     if (SendSMS(listMobile, listText, listtxttypeid, listtxt, listNotify, listPrioty, listsenderId, listvbApp, listvbIdTime, listdesport, Config, sendSms))
                     {
+                        dc.SaveChanges();
                         InsertLogs("SendInvitation","Sent Successfull SMS For InvitationsIds : " + Ids);
                     }
                     else
@@ -678,7 +678,7 @@ namespace ContactInvitation
                 DataContext dc = new DataContext();
                 string CurrDate = DateAndTime.Now.ToString("yyMMddHHmmss");
                 List<DBModel.Users_Contacts> lst = dc.MUsers_Contacts.ToList();
-                List<decimal> ContactInvitationlst = lst.Where(o => DateTime.ParseExact(o.DateAdded, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) > DateTime.Now.AddDays(-7))
+                List<decimal> ContactInvitationlst = lst.Where(o => DateTime.TryParseExact(o.DateAdded, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime added) && added > DateTime.Now.AddDays(-7))
                                     .Select(o => o.UserID).Distinct().ToList();
                 List<decimal> lstTotal = lst.Where(m => !ContactInvitationlst.Contains(m.UserID)).Select(m => m.UserID).Distinct().ToList();
                 List<DBModel.Invitation_Reminder> ReminderLstBothAll = dc.MInvitation_Reminder.ToList();
@@ -704,6 +704,7 @@ namespace ContactInvitation
                                 string Text = "";
                                 ReminderLstUser.DateSent = CurrDate;
                                 ReminderLstUser.Remind = true;
+                                dc.SaveChanges();
                                 if (lstTran != 0)
                                 {
                                     Text = Reminder.CurrentText;

@@ -41,6 +41,7 @@ namespace ContactInvitation.Tests
             Assert.Equal("INVALID", StatusOf("12"));
             Assert.Equal("INVALID", StatusOf("9613999999"));
             Assert.Equal(1, Db.All(dc => dc.MInvitation_Config).Single().LastIDRead);
+            Assert.Contains("Generating Invitations For JsonID1,Sent 1,Pending 0,Invalid 2,Enrolled 1.", Db.Logs());
             var push = Db.NewIn("push", pushes).Single();
             Assert.Equal("ios", (string)push["platform"]);
             Assert.Equal("Your contact list: 2 invalid, 1 invitation(s) sent; 1 already enrolled", (string)push["message"]);
@@ -67,15 +68,31 @@ namespace ContactInvitation.Tests
         }
 
         [Fact]
-        public void AListThatIsNotJsonKeepsTheLastListHandledAndNotifiesTheBackOffice()
+        public void AListThatIsNotJsonIsPassedOverAndTheBackOfficeNotified()
         {
             Db.AddContactList(1, "[{\"number\":\"03123456\",\"name\":\"Fine\"}]", DateTime.Now);
             Db.AddContactList(1, "not json", DateTime.Now);
+            Db.AddContactList(1, "[]", DateTime.Now);
+
+            new ContactInvitation().GenerateInvitations();
+            new ContactInvitation().GenerateInvitations();
+
+            Assert.Equal(3, Db.All(dc => dc.MInvitation_Config).Single().LastIDRead);
+            Assert.Equal(1, Db.Execute("update Modules_Notifications set isRead = true where module_name = 'InvitationContact' and subject = 'Error While  Generating Invitation'"));
+        }
+
+        [Fact]
+        public void AListWithAnUnreadableDateStopsNeitherNewListsNorReminders()
+        {
+            Db.AddUser(2, "9613222222", "Pixel");
+            Db.Execute("insert into Users_Contacts (UserID, ContactJson, SMSText, DateAdded) values (2, '[]', '', '2026-01-01')");
+            Db.Execute("update Invitation_Config set LastIDRead = 1");
+            Db.AddContactList(1, "[]", DateTime.Now);
 
             new ContactInvitation().GenerateInvitations();
 
-            Assert.Equal(1, Db.All(dc => dc.MInvitation_Config).Single().LastIDRead);
-            Assert.Equal(1, Db.Execute("update Modules_Notifications set isRead = true where module_name = 'InvitationContact' and subject = 'Error While  Generating Invitation'"));
+            Assert.Equal(2, Db.All(dc => dc.MInvitation_Config).Single().LastIDRead);
+            Assert.Equal(2, Db.All(dc => dc.MInvitation_Reminder).Single().UserID);
         }
     }
 }

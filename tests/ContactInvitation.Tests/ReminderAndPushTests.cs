@@ -30,6 +30,12 @@ namespace ContactInvitation.Tests
             Assert.Equal("You earned 1,200.00 from your invitations. Invite more friends!", (string)pushes[0]["message"]);
             Assert.Equal("You have not invited anyone this week. Invite your friends!", (string)pushes[1]["message"]);
             Assert.Equal(new decimal[] { 1, 2 }, Db.All(dc => dc.MInvitation_Reminder.Where(o => o.Remind).OrderBy(o => o.UserID).Select(o => o.UserID)));
+
+            // A week later both are reminded again, once.
+            Db.Execute("update Invitation_Reminder set Remind = false, DateSent = @p0", DateTime.Now.AddDays(-8).ToString("yyMMddHHmmss"));
+            new Functions().Reminder();
+            new Functions().Reminder();
+            Assert.Equal(4, Db.NewIn("push", before).Count);
         }
 
         [Fact]

@@ -76,6 +76,9 @@ namespace ContactInvitation.Tests
             new Functions().SendInvitation();
 
             Assert.Contains("SMS Not Sent for MobileNo: " + Db.Encrypt("9613123456"), Db.Logs());
+            var invitation = Db.All(dc => dc.MUsers_Invitations).Single();
+            Assert.Equal("PENDING", invitation.Status);
+            Assert.Equal("Join me:{InvitationURL}", invitation.SMSText);
         }
     }
 }

@@ -73,6 +73,19 @@ namespace ContactInvitation.Tests
         }
 
         [Fact]
+        public void ATickThatFailsLogsTheErrorAndKeepsTheTimerOn()
+        {
+            Db.Execute("update Invitation_Config set srv_MsTimeDelay = -1");
+            var service = new Service();
+
+            service.ContactInvitationProcess(null, null);
+
+            Assert.Single(Db.All(dc => dc.MModules_Logs.Where(o => o.FunctionName == "Error Log ContactInvitation Process")));
+            Assert.True(service.Timer.Enabled);
+            service.Timer.Enabled = false;
+        }
+
+        [Fact]
         public void ErrorLogRecordsTheExceptionMessage()
         {
             var functions = new Functions();
