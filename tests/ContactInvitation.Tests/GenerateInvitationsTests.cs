@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContactInvitation.Tests
 {
-    /// <summary>J5: invitations from uploaded contact lists, the summary push and LastIDRead.</summary>
+    /// <summary>Invitations from uploaded contact lists, the summary push and LastIDRead.</summary>
     public class GenerateInvitationsTests
     {
         public GenerateInvitationsTests()

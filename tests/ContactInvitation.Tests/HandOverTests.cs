@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContactInvitation.Tests
 {
-    /// <summary>J4: hand-over between instances through Invitation_SrvDetails.</summary>
+    /// <summary>Hand-over between instances through Invitation_SrvDetails.</summary>
     public class HandOverTests
     {
         public HandOverTests()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContactInvitation.Tests
 {
-    /// <summary>J7 and J5's push: weekly reminders and the push to one user, through the push stand-in.</summary>
+    /// <summary>Weekly reminders and the push to one user, through the push stand-in.</summary>
     public class ReminderAndPushTests
     {
         public ReminderAndPushTests()

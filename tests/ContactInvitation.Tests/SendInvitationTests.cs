@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ContactInvitation.Tests
 {
-    /// <summary>J6: SMS for the invitations due today, through the SMS gateway stand-in.</summary>
+    /// <summary>SMS for the invitations due today, through the SMS gateway stand-in.</summary>
     public class SendInvitationTests
     {
         public SendInvitationTests()

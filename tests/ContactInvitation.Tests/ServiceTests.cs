@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ContactInvitation.Tests
 {
-    /// <summary>J1, J2, J3, J8: the service's start, stop, registration and timer tick.</summary>
+    /// <summary>The service's start, stop, registration and timer tick.</summary>
     public class ServiceTests
     {
         class Service : ContactInvitation
