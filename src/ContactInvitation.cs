@@ -43,7 +43,6 @@ namespace ContactInvitation
             InitializeComponent();
             try
             {
-                DataContext entity = new DataContext();
                 // The timer stays off until OnStart.
                 timer = new System.Timers.Timer(timerTick);
                 timer.Elapsed += new ElapsedEventHandler(ContactInvitationProcess);
@@ -87,7 +86,6 @@ namespace ContactInvitation
             try
             {
                 bool isProcessON = false;
-                string logMessage = "";
                 // System.Timers.Timer fires on pool threads, so it is switched off to stop a
                 // second run overlapping this one.
                 timer.Enabled = false;
@@ -161,8 +159,6 @@ namespace ContactInvitation
                 // DateAdded not in yyMMddHHmmss form leaves its list out.
                 var DateUsers = Users_Contacts.Where(o => DateTime.TryParseExact(o.DateAdded, "yyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime added) && added > DateTime.Now.AddDays(-LastNdays) && o.Id > Config.LastIDRead).ToList();
 
-                List<DBModel.Users_Contacts_Deserialize> Users_Contacts_Deserialize = new List<DBModel.Users_Contacts_Deserialize>();
-
                 // A failure before any list is handled writes back the stored value unchanged.
                 CurrentContactJsonID = Config.LastIDRead;
                 if (DateUsers.Count> 0)
@@ -170,7 +166,7 @@ namespace ContactInvitation
 
                     function.InsertLogs("ContactInvitation", "Generating Invitations");
 
-                    lastIDRead = Convert.ToInt32(DateUsers.OrderByDescending(x => x.Id).Select(x => x.Id).First());
+                    lastIDRead = DateUsers.OrderByDescending(x => x.Id).Select(x => x.Id).First();
 
                     foreach (var user in DateUsers)
                     {
@@ -296,7 +292,7 @@ namespace ContactInvitation
                         foreach (var U in withstatus)
                         {
                             UserID = U.UserID;
-                            CurrentContactJsonID = Convert.ToInt32(U.Id);
+                            CurrentContactJsonID = U.Id;
 
                             // The inviter's stored, encrypted number; null when the user is not in
                             // MUser_Master.

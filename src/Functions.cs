@@ -45,8 +45,7 @@ namespace ContactInvitation
             }
             catch (Exception exc)
             {
-                Functions local = new Functions();
-                local.InsertErrorLogs("Error Log", exc);
+                InsertErrorLogs("Error Log", exc);
                 return false;
             }
         }
@@ -92,7 +91,6 @@ namespace ContactInvitation
                 DBModel.SMS_Config Config = dc.MSMS_Config.FirstOrDefault();
                 DBModel.Invitation_Config objInv = dc.MInvitation_Config.FirstOrDefault();
 
-                Functions objFunc = new Functions();
                 List<DBModel.Users_Invitations> InvitationsLst = dc.MUsers_Invitations.Where(o => o.Status.ToUpper() == "PENDING").ToList();
                 List<DBModel.Users_Invitations> lstTotalInvitations = InvitationsLst.Where(o => DateTime.ParseExact(o.DateToSent, "yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture).ToString("yyMMdd") == DateTime.Now.ToString("yyMMdd")).ToList();
                 List<DBModel.Users_Invitations> lst = dc.MUsers_Invitations.Where(o => o.Status.ToUpper() == "SENT").ToList();
@@ -145,12 +143,11 @@ namespace ContactInvitation
                     string SerialNo;
                     while (true)
                     {
-                        SerialNo = String.Copy(GenRandomSerialAlphanum(10));
+                        SerialNo = GenRandomSerialAlphanum(10);
                         string SerialNO = dc.MUsers_Invitations.Where(o => o.Code == SerialNo).Select(o => o.Code).FirstOrDefault();
                         if (SerialNO == null || SerialNO == "")
                         {
-                            string InvURL = "";
-                            InvURL = " " + InvitationURL + "?VAL=" + HttpUtility.UrlEncode(SerialNo);
+                            string InvURL = " " + InvitationURL + "?VAL=" + HttpUtility.UrlEncode(SerialNo);
 
                             string Text = objInvi.SMSText.Replace("{InvitationURL}", InvURL);
                             objInvi.Status = "Sent";
@@ -225,8 +222,6 @@ namespace ContactInvitation
             DataContext dc = new DataContext();
             try
             {
-                Functions objFun = new Functions();
-                clsEncryption objCrypt = new clsEncryption();
                 string Mobile = null;
                 for (int i = 0; i < strMobile.Length; i++)
                 {
@@ -299,7 +294,6 @@ namespace ContactInvitation
 
           public bool SendSMS(string strMobile, string Message, string smstypeid,string unicodeMessage , string listNotify, string listPrioty, string listsenderId, string listvbApp, string listvbIdTime, string listdesport , DBModel.SMS_Config Config,bool SendSMS)
         {
-            Functions objFunc = new Functions();
             clsEncryption objCryp = new clsEncryption();
             string mob = objCryp.AesDecryptString(strMobile, "<MOBILE_AES_KEY>");
             try
@@ -402,8 +396,7 @@ namespace ContactInvitation
 
             try
             {
-                Int32 Parts = Strings.Len(strMessage) / 153;
-                Parts = int.Parse(Math.Ceiling(Strings.Len(strMessage) / 153.0).ToString());
+                Int32 Parts = (int)Math.Ceiling(Strings.Len(strMessage) / 153.0);
 
                 totalsms = Parts.ToString();
                 if (strMessage.Length >= 153)
@@ -562,8 +555,7 @@ namespace ContactInvitation
             }
             catch (Exception ex)
             {
-                Functions objFun = new Functions();
-                objFun.InsertLogs("ContactInvitation", "Error occured GetLongMessage " + ex.Message);
+                InsertLogs("ContactInvitation", "Error occured GetLongMessage " + ex.Message);
                 return "";
             }
         }
@@ -584,18 +576,13 @@ namespace ContactInvitation
                 {
                     string Model = User.Model;
                     string Token = User.Token;
-                    string Sysname = User.SysName;
-                    Device objDev = new Device();
-                    objDev.Token = Token;
                     if (Model.ToUpper().Contains("IPHONE"))
                     {
-                        objDev.Type = "ios";
                         if (Api.Url.ToUpper().Contains("HTTPS")) ServicePointManager.ServerCertificateValidationCallback = (sender2, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                         Api.SendPushMsg2iPhone("3", Token, Text, null, null);
                     }
                     else
                     {
-                        objDev.Type = "android";
                         Api.SendPushMsg2Android("3", Token, Text, null, null);
                     }
 
@@ -641,7 +628,6 @@ namespace ContactInvitation
             
                     var Model = User.Model;
                     var Token = User.Token;
-                    var Sysname = User.SysName;
                     Device objDev = new Device();
                     objDev.Token = Token;
                     if (Model.ToUpper().Contains("IPHONE"))
@@ -663,8 +649,7 @@ namespace ContactInvitation
             }
             catch (Exception exc)
             {
-                Functions obj = new Functions();
-                obj.InsertErrorLogs("Error Log", exc);
+                InsertErrorLogs("Error Log", exc);
                 return "-1";
             }
         }
@@ -753,8 +738,7 @@ namespace ContactInvitation
             }
             catch (Exception exc)
             {
-                Functions Obj = new Functions();
-                Obj.InsertErrorLogs("Error Log", exc);
+                InsertErrorLogs("Error Log", exc);
             }
         }
 
@@ -794,8 +778,7 @@ namespace ContactInvitation
             }
             catch (Exception ex)
             {
-                Functions obj = new Functions();
-                obj.InsertErrorLogs("Error Log", ex);
+                InsertErrorLogs("Error Log", ex);
                 return strAmountT;
             }
 
@@ -819,8 +802,7 @@ namespace ContactInvitation
             }
             catch (Exception exc)
             {
-                Functions objFun = new Functions();
-                objFun.InsertErrorLogs("Error Log", exc);
+                InsertErrorLogs("Error Log", exc);
                 return false;
             }
         }
@@ -840,8 +822,7 @@ namespace ContactInvitation
             }
             catch (Exception exc)
             {
-                Functions objFun = new Functions();
-                objFun.InsertErrorLogs("Error Log", exc);
+                InsertErrorLogs("Error Log", exc);
                 return false;
             }
         }
@@ -1112,7 +1093,7 @@ namespace ContactInvitation
                 
 
 
-                int num = (cmd.ExecuteNonQuery());
+                int num = cmd.ExecuteNonQuery();
                 conn.Close();
                 String result = (num >= 1).ToString();
                 if (isTrace)
@@ -1238,8 +1219,7 @@ namespace ContactInvitation
             }
             catch (Exception ex)
             {
-                Functions obj = new Functions();
-                obj.InsertErrorLogs("Error Log  CheckWhiteList ",ex);
+                InsertErrorLogs("Error Log  CheckWhiteList ",ex);
                 return false;
             }
         }
