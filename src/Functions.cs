@@ -261,14 +261,7 @@ namespace ContactInvitation
                         }
                     }
                 }
-                if (Mobile.Length < 10)
-                {
-                    return null;
-                }
-                else
-                {
-                    return null;
-                }
+                return null;
             }
             catch (Exception exc)
             {
