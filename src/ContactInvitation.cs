@@ -96,10 +96,10 @@ namespace ContactInvitation
                 function.InsertLogs("PROCESS", "IN CURRENT TICK = " + timerTick);
                 isProcessON = function.checkSrvMaintenanceAndProcess();
 
-                var Invitation = entity.MInvitation_Config.FirstOrDefault();
+                var Config = entity.MInvitation_Config.FirstOrDefault();
                 // A zero srv_MsTimeDelay counts as missing configuration, and no generation runs
                 // this tick.
-                if (Invitation == null || Invitation.srv_MsTimeDelay == 0)
+                if (Config == null || Config.srv_MsTimeDelay == 0)
                 {
                     timer.Interval = timerTick;
                     function.InsertLogs("ERROR", "Couldnt get Invitation configuration-Didnt Run The Service  NEXT TICK = " + (timerTick + 1) + " IN " + timer.Interval + " ms");
@@ -108,7 +108,7 @@ namespace ContactInvitation
                 else
                 {
                     // The configured delay replaces the starting interval from then on.
-                    timer.Interval = Invitation.srv_MsTimeDelay;
+                    timer.Interval = Config.srv_MsTimeDelay;
                     if (isProcessON)
                     {
                         // Trace mode only adds a log line; both branches generate the same way.
@@ -197,13 +197,13 @@ namespace ContactInvitation
                                 contacts.DateAdded = user.DateAdded;
                                 // A null return means the number could not be normalised. It is
                                 // stored as INVALID with its spaces stripped.
-                                var Country = function.FormatMobile(contact.number);
-                                if (Country != null)
+                                var FormattedNumber = function.FormatMobile(contact.number);
+                                if (FormattedNumber != null)
                                 {
                                     // Matching against MobileNo and against earlier invitations
                                     // relies on the same number always encrypting to the same
                                     // string.
-                                    string Encryptednumber = EncDec.AesEncryptString(Country, "<MOBILE_AES_KEY>");
+                                    string Encryptednumber = EncDec.AesEncryptString(FormattedNumber, "<MOBILE_AES_KEY>");
                                         // Numbers failing the whitelist are INVALID, even for
                                         // members.
                                         if (function.CheckWhiteList(Encryptednumber))

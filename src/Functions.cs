@@ -144,8 +144,8 @@ namespace ContactInvitation
                     while (true)
                     {
                         SerialNo = GenRandomSerialAlphanum(10);
-                        string SerialNO = dc.MUsers_Invitations.Where(o => o.Code == SerialNo).Select(o => o.Code).FirstOrDefault();
-                        if (SerialNO == null || SerialNO == "")
+                        string UsedCode = dc.MUsers_Invitations.Where(o => o.Code == SerialNo).Select(o => o.Code).FirstOrDefault();
+                        if (UsedCode == null || UsedCode == "")
                         {
                             string InvURL = " " + InvitationURL + "?VAL=" + HttpUtility.UrlEncode(SerialNo);
 
@@ -378,14 +378,14 @@ namespace ContactInvitation
             long mChar;
             string strHex;
             string totalsms = null;
-            string Hex2 = "";
-            string Hex3 = "";
-            string Hex4 = "";
-            string Hex5 = "";
-            string Hex6 = "";
-            string Hex7 = "";
+            string HexPart1 = "";
+            string HexPart2 = "";
+            string HexPart3 = "";
+            string HexPart4 = "";
+            string HexPart5 = "";
+            string HexPart6 = "";
 
-            string xx = "050003C8";
+            string concatHeader = "050003C8";
 
             try
             {
@@ -405,9 +405,9 @@ namespace ContactInvitation
                             strHex = "0" + strHex;
                         }
 
-                        Hex2 = Hex2 + strHex;
+                        HexPart1 = HexPart1 + strHex;
                     }
-                    Hex2 = "000040" + xx + "0" + totalsms + "01" + Hex2;
+                    HexPart1 = "000040" + concatHeader + "0" + totalsms + "01" + HexPart1;
                 }
 
                 if (strMessage.Length > 153)
@@ -431,11 +431,11 @@ namespace ContactInvitation
                             strHex = "0" + strHex;
                         }
 
-                        Hex3 = Hex3 + strHex;
+                        HexPart2 = HexPart2 + strHex;
 
                     }
 
-                        Hex3 = xx + "0" + totalsms + "02" + Hex3;
+                        HexPart2 = concatHeader + "0" + totalsms + "02" + HexPart2;
                 }
 
                 if (strMessage.Length > 306)
@@ -461,9 +461,9 @@ namespace ContactInvitation
                         }
 
 
-                        Hex4 = Hex4 + strHex;
+                        HexPart3 = HexPart3 + strHex;
                     }
-                        Hex4 = xx + "0" + totalsms + "03" + Hex4;
+                        HexPart3 = concatHeader + "0" + totalsms + "03" + HexPart3;
                 }
 
                 if (strMessage.Length > 459)
@@ -489,12 +489,12 @@ namespace ContactInvitation
                             strHex = "0" + strHex;
                         }
 
-                        Hex5 = Hex5 + strHex;
+                        HexPart4 = HexPart4 + strHex;
 
                     }
                    
 
-                        Hex5 = xx + "0" + totalsms + "04" + Hex5;
+                        HexPart4 = concatHeader + "0" + totalsms + "04" + HexPart4;
                 }
 
                 if (strMessage.Length > 612)
@@ -517,10 +517,10 @@ namespace ContactInvitation
                         {
                             strHex = "0" + strHex;
                         }
-                        Hex6 = Hex6 + strHex;
+                        HexPart5 = HexPart5 + strHex;
 
                     }
-                        Hex6 = xx + "0" + totalsms + "05" + Hex6;
+                        HexPart5 = concatHeader + "0" + totalsms + "05" + HexPart5;
                 }
 
                 if (strMessage.Length > 765)
@@ -536,15 +536,15 @@ namespace ContactInvitation
                             strHex = "0" + strHex;
                         }
 
-                        Hex7 = Hex7 + strHex;
+                        HexPart6 = HexPart6 + strHex;
 
                     }
-                        Hex7 = xx + "0" + totalsms + "06" + Hex7;
+                        HexPart6 = concatHeader + "0" + totalsms + "06" + HexPart6;
                 }
 
-                string strHex1 = Hex2 +Hex3 +Hex4 + Hex5 + Hex6 + Hex7;
+                string strHexAll = HexPart1 +HexPart2 +HexPart3 + HexPart4 + HexPart5 + HexPart6;
 
-                return strHex1.TrimEnd();
+                return strHexAll.TrimEnd();
             }
             catch (Exception ex)
             {
@@ -670,7 +670,7 @@ namespace ContactInvitation
                 foreach (decimal userID in lstTotal)
                 {
                     DBModel.Invitation_Reminder ReminderLstUser = ReminderLstBothAll.Where(o => o.UserID == userID).FirstOrDefault();
-                    decimal lstTran = objTran.Where(o => o.ReceiverID == Convert.ToInt64(userID)).Select(o => o.Amount).Sum();
+                    decimal RewardSum = objTran.Where(o => o.ReceiverID == Convert.ToInt64(userID)).Select(o => o.Amount).Sum();
                     if (ReminderLstUser != null)
                     {
                         if (ReminderLstUser.Remind == false)
@@ -683,10 +683,10 @@ namespace ContactInvitation
                                 ReminderLstUser.DateSent = CurrDate;
                                 ReminderLstUser.Remind = true;
                                 dc.SaveChanges();
-                                if (lstTran != 0)
+                                if (RewardSum != 0)
                                 {
                                     Text = Reminder.CurrentText;
-                                    ObjNoti.Message = Text.Replace("{Sum}", lstTran.ToString());
+                                    ObjNoti.Message = Text.Replace("{Sum}", RewardSum.ToString());
                                 }
                                 else
                                 {
@@ -708,10 +708,10 @@ namespace ContactInvitation
                         string Text = "";
                         DBModel.Notificationmodel ObjNoti = new DBModel.Notificationmodel();
                         ObjNoti.UserID = userID;
-                        if (lstTran != 0)
+                        if (RewardSum != 0)
                         {
                             Text = Reminder.CurrentText;
-                            String strAmoun = FormatAmount(lstTran.ToString(), "EUR");
+                            String strAmoun = FormatAmount(RewardSum.ToString(), "EUR");
                             ObjNoti.Message = Text.Replace("{Sum}", strAmoun);
 
                         }
